@@ -1,0 +1,106 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Shapes;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+
+namespace GameBookMaker.Authoring.Views;
+
+public partial class MainWindow : Window
+{
+    private partial class XamlClosure_1
+    {
+        public static object Build_21(IServiceProvider e)
+        {
+            var rootProvider = (IRootObjectProvider?)e.GetService(typeof(IRootObjectProvider));
+            var window = (MainWindow)rootProvider!.RootObject;
+
+            var border = new Border
+            {
+                Padding = new Thickness(4d, 4d, 4d, 4d),
+                Margin = new Thickness(0d, 0d, 0d, 6d)
+            };
+            border.AddHandler(InputElement.DoubleTappedEvent,
+                new EventHandler<TappedEventArgs>(window.SceneItem_DoubleTapped),
+                RoutingStrategies.Direct | RoutingStrategies.Bubble,
+                false);
+
+            var grid = new Grid { ColumnSpacing = 10d };
+            grid.ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(new GridLength(54d, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(120d, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(1d, GridUnitType.Star)),
+                new ColumnDefinition(new GridLength(280d, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(110d, GridUnitType.Pixel)),
+                new ColumnDefinition(new GridLength(120d, GridUnitType.Pixel))
+            };
+            border.Child = grid;
+
+            var cardIdText = CreateBoundText(0, new ReflectionBinding("CardId"));
+            cardIdText.FontWeight = FontWeight.Bold;
+            grid.Children.Add(cardIdText);
+
+            grid.Children.Add(CreateBoundText(1, new ReflectionBinding("Role")));
+
+            grid.Children.Add(CreateBoundText(2, new ReflectionBinding("AuthorTitle")));
+
+            var idText = CreateBoundText(3, new ReflectionBinding("Id"));
+            idText.Foreground = new ImmutableSolidColorBrush(0xFF69717Au);
+            grid.Children.Add(idText);
+
+            grid.Children.Add(CreateBoundText(4, new ReflectionBinding("Choices.Count") { StringFormat = "選択肢 {0}" }));
+
+            var defaultNextText = CreateBoundText(5, new ReflectionBinding("DefaultNext"));
+            defaultNextText.Foreground = new ImmutableSolidColorBrush(0xFF69717Au);
+            grid.Children.Add(defaultNextText);
+
+            return border;
+        }
+
+        public static object Build_22(IServiceProvider e)
+        {
+            return new Canvas();
+        }
+
+        public static object Build_23(IServiceProvider e)
+        {
+            var canvas = new Canvas();
+            canvas.Children.Add(CreateBoundLine("StartPoint", "EndPoint"));
+            canvas.Children.Add(CreateBoundLine("EndPoint", "ArrowPointA"));
+            canvas.Children.Add(CreateBoundLine("EndPoint", "ArrowPointB"));
+            return canvas;
+        }
+
+        public static object Build_24(IServiceProvider e)
+        {
+            return new Canvas();
+        }
+
+        private static TextBlock CreateBoundText(int column, ReflectionBinding binding)
+        {
+            var textBlock = new TextBlock();
+            if (column != 0)
+            {
+                Grid.SetColumn(textBlock, column);
+            }
+            textBlock.Bind(TextBlock.TextProperty, binding);
+            return textBlock;
+        }
+
+        private static Line CreateBoundLine(string startPath, string endPath)
+        {
+            var line = new Line();
+            line.Bind(Line.StartPointProperty, new ReflectionBinding(startPath));
+            line.Bind(Line.EndPointProperty, new ReflectionBinding(endPath));
+            line.Bind(Shape.StrokeProperty, new ReflectionBinding("Stroke"));
+            line.StrokeThickness = 2d;
+            return line;
+        }
+    }
+}
