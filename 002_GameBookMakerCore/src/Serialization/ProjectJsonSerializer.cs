@@ -24,9 +24,13 @@ public static class ProjectJsonSerializer
             System.IO.Directory.CreateDirectory(directory);
         }
 
-        System.IO.File.WriteAllText(path, JsonSerializer.Serialize(project, Options));
+        System.IO.File.WriteAllText(path, Serialize(project));
     }
 
-    public static GameBookProject Load(string path) =>
-        JsonSerializer.Deserialize<GameBookProject>(System.IO.File.ReadAllText(path), Options) ?? new();
+    public static GameBookProject Load(string path) => Deserialize(System.IO.File.ReadAllText(path));
+
+    public static string Serialize(GameBookProject project) => JsonSerializer.Serialize(project, Options);
+
+    public static GameBookProject Deserialize(string json) =>
+        JsonSerializer.Deserialize<GameBookProject>(json, Options) ?? new();
 }

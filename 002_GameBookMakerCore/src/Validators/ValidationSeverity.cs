@@ -1,0 +1,7 @@
+namespace GameBookMaker.Core.Validators;
+
+public enum ValidationSeverity
+{
+    Error,
+    Warning
+}
