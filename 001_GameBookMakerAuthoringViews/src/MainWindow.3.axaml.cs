@@ -33,6 +33,8 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         Opened += (_, _) => FragmentSearchBox.Focus();
+        Closing += OnClosing;
+        BuildSceneEditor();
 
         // DataContext の差し替えを購読し直す
         this.DataContextChanged += (_, _) => SetupVmSubscriptions();
@@ -45,6 +47,7 @@ public partial class MainWindow : Window
     private void SetupVmSubscriptions()
     {
         _vm = DataContext as MainWindowViewModel;
+        if (_vm != null) ConnectViewModel(_vm);
 
         // ページリスト再描画
         if (_vm?.ActiveDocument != null)
@@ -143,7 +146,7 @@ public partial class MainWindow : Window
     // 項目テンプレート
     // ---------------------------------------------------------------
 
-    private static readonly FuncDataTemplate<object> LabelItemTemplate = new FuncDataTemplate<object>((_, _) =>
+    internal static readonly FuncDataTemplate<object> LabelItemTemplate = new FuncDataTemplate<object>((_, _) =>
     {
         var label = new TextBlock();
         label.Bind(TextBlock.TextProperty, new ReflectionBinding("Label"));
@@ -174,7 +177,7 @@ public partial class MainWindow : Window
         var valueBox = new TextBox();
         Grid.SetColumn(valueBox, 2);
         valueBox.Bind(TextBox.TextProperty, new ReflectionBinding("Value") { Mode = BindingMode.TwoWay });
-        valueBox.PlaceholderText = "-2 や 1";
+        valueBox.Watermark = "-2 や 1";
         row.Children.Add(valueBox);
 
         var removeButton = new Button();
@@ -336,6 +339,7 @@ public partial class MainWindow : Window
     private void SetPage_Click(object? sender, RoutedEventArgs e)
     {
         _setThisPageToViewer = true;
+        UpdatePreview();
     }
 
     private void ParameterEditField_GotFocus(object? sender, GotFocusEventArgs e)

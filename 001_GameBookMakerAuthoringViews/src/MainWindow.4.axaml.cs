@@ -5,12 +5,6 @@ namespace GameBookMaker.Authoring.Views;
 
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-        Closing += OnClosing;
-    }
-
     private async void OnClosing(object? sender, Avalonia.Controls.WindowClosingEventArgs e)
     {
         if (DataContext is not MainWindowViewModel vm)

@@ -34,7 +34,7 @@ public partial class MainWindow : Window
             panel.Children.Add(new TextBox
             {
                 [!TextBox.TextProperty] = new Binding("Label", BindingMode.TwoWay),
-                PlaceholderText = "ラベル"
+                Watermark = "ラベル"
             });
 
             var diceGrid = new Grid
@@ -110,7 +110,7 @@ public partial class MainWindow : Window
             panel.Children.Add(new TextBox
             {
                 [!TextBox.TextProperty] = new Binding("Next", BindingMode.TwoWay),
-                PlaceholderText = "遷移先 SceneIdを直接入力"
+                Watermark = "遷移先 SceneIdを直接入力"
             });
 
             panel.Children.Add(new TextBlock

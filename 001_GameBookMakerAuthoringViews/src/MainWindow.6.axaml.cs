@@ -1,6 +1,5 @@
 /*
- * Code-behind for the main window; the constructor only loads its markup through
- * InitializeComponent.
+ * Code-behind for the main window; its constructor stands in MainWindow.3.axaml.cs.
  */
 using Avalonia.Controls;
 using GameBookMaker.Authoring.ViewModels;
@@ -12,8 +11,4 @@ namespace GameBookMaker.Authoring.Views;
 /// </summary>
 public partial class MainWindow : Window
 {
-    public MainWindow()
-    {
-        InitializeComponent();
-    }
 }

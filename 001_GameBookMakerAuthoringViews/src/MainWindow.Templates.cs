@@ -21,9 +21,6 @@ public partial class MainWindow
     /// <summary>DisplayName を表示する項目テンプレート。</summary>
     internal static readonly IDataTemplate DisplayNameTemplate = CreateTextTemplate("DisplayName");
 
-    /// <summary>Label を表示する項目テンプレート。</summary>
-    internal static readonly IDataTemplate LabelTemplate = CreateTextTemplate("Label");
-
     /// <summary>選択肢効果 1 行分 (対象 / 種類 / 値 / 削除) のテンプレート。</summary>
     internal static readonly IDataTemplate ChoiceEffectTemplate =
         new FuncDataTemplate<object>((_, _) => CreateChoiceEffectRow());
@@ -81,7 +78,7 @@ public partial class MainWindow
         grid.Children.Add(value);
         Grid.SetColumn(value, 2);
         value.Bind(TextBox.TextProperty, new Binding("Value", BindingMode.TwoWay));
-        value.PlaceholderText = "-1";
+        value.Watermark = "-1";
 
         // 削除
         var remove = new Button();
