@@ -2,11 +2,14 @@ using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
 using Avalonia.Input;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
 using Avalonia.Logging;
 using Avalonia.Threading;
 using Avalonia.VisualTree;
 using GameBookMaker.Authoring.ViewModels;
 using GameBookMaker.Authoring.Views;
+using GameBookMaker.Core.Models;
 using GameBookMaker.Core.Samples;
 
 namespace GameBookMaker.Tests;
@@ -35,5 +38,123 @@ public class WindowTests
         Assert.Equal(7, window.FindControl<ItemsControl>("SceneItems")!.ItemCount);
         Assert.True(sink.Errors.Count == 0, string.Join("\n", sink.Errors.Distinct()));
         window.Close();
+    }
+}
+
+public class PageEditorWindowTests
+{
+    private static (MainWindow Window, MainWindowViewModel Vm) Open()
+    {
+        var project = SampleProjectFactory.Create();
+        project.Pages.Add(new Page { Label = "first", Contents = { new PageContent { Type = PageContentType.Dialogue, Dialogue = "hello" } } });
+        project.Pages.Add(new Page { Label = "second", Caption = "go" });
+        var vm = new MainWindowViewModel(project);
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        Dispatcher.UIThread.RunJobs();
+        return (window, vm);
+    }
+
+    private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    [AvaloniaFact]
+    public void Clicking_a_fragment_selects_its_page_and_the_list_follows_the_search()
+    {
+        var (window, vm) = Open();
+        var list = window.FindControl<ItemsRepeater>("FragmentItems")!;
+
+        vm.QueryText = "sec";
+        window.UpdateLayout();
+        var button = list.GetVisualDescendants().OfType<Button>().Single(candidate => candidate.Tag is FragmentListItem);
+        Click(button);
+
+        Assert.Equal("second", vm.SelectedPage!.Label);
+        Assert.Same(window, TopLevel.GetTopLevel(button));
+        Assert.Same(vm, window.FindControl<StackPanel>("CenterPanel")!.Tag);
+    }
+
+    [AvaloniaFact]
+    public void F1_opens_one_help_window_per_press()
+    {
+        var (window, vm) = Open();
+
+        window.KeyPressQwerty(PhysicalKey.F1, RawInputModifiers.None);
+        window.KeyReleaseQwerty(PhysicalKey.F1, RawInputModifiers.None);
+        var help = vm.HelpWindow!;
+        window.KeyPressQwerty(PhysicalKey.F1, RawInputModifiers.None);
+        window.KeyReleaseQwerty(PhysicalKey.F1, RawInputModifiers.None);
+
+        Assert.Same(help, vm.HelpWindow);
+        Assert.Single(window.OwnedWindows);
+        Assert.Contains("F1", ((TextBlock)((ScrollViewer)help.Content!).Content!).Text);
+        help.Close();
+    }
+
+    [AvaloniaFact]
+    public void Preview_shows_the_tags_of_the_current_page_once_set_and_follows_the_selection()
+    {
+        var (window, vm) = Open();
+        var preview = window.FindControl<TextBox>("PreviewStateTag")!;
+        var plus = window.GetVisualDescendants().OfType<Button>().First(button => button.Content as string == "+");
+
+        Click(plus);
+        Assert.Equal("#dlg:hello", preview.Text);
+        vm.SelectFragment(vm.SearchResults[1]);
+        Assert.Equal($"#{vm.ActiveDocument!.BookId}:{vm.SelectedPage!.Id} #btn:go", preview.Text);
+    }
+
+    [AvaloniaFact]
+    public void Sound_buttons_add_an_se_and_a_bgm()
+    {
+        var (window, vm) = Open();
+        var buttons = window.GetLogicalDescendants().OfType<Button>().ToList();
+
+        Click(buttons.First(button => button.Content as string == "+se"));
+        Click(buttons.First(button => button.Content as string == "+bgm"));
+
+        Assert.Equal(["sound", "bgm"], vm.ActiveDocument!.Sounds.Select(sound => sound.Kind));
+    }
+
+    [AvaloniaFact]
+    public void Property_panel_shows_the_selected_items_groups_and_edits_the_model()
+    {
+        var (window, vm) = Open();
+        var panel = window.FindControl<ReflectableStackPanel>("IntegratedPropertyPanel")!;
+        ReflectablePropertyGroup Group(string name) => panel.Children.OfType<ReflectablePropertyGroup>().Single(group => group.GroupName == name);
+
+        vm.SelectParameter(vm.ActiveDocument!.Parameters[0]);
+        Assert.True(Group("Param").IsVisible);
+        Assert.False(Group("PageContent").IsVisible);
+        vm.NotifyEditSessionStarted();
+        Group("Param").Properties.Single(property => property.Title == "初期値").Value = "15";
+        vm.CommitEditSession();
+        Assert.Equal(15, vm.ActiveDocument.Parameters[0].DefaultValue);
+        Assert.True(vm.ActiveDocument.IsDirty);
+
+        vm.SelectedPageContentIndex = 0;
+        Assert.False(Group("Param").IsVisible);
+        var dialogue = Group("PageContent").Properties.Single(property => property.Title == "台詞");
+        Assert.Equal("hello", dialogue.Value);
+        Group("Basic").Properties.Single(property => property.Title == "種類").Value = "Choice";
+        Assert.Equal(PageContentType.Choice, vm.SelectedPage!.Contents[0].Type);
+    }
+
+    [AvaloniaFact]
+    public void Closing_with_unsaved_changes_asks_and_closes_without_saving()
+    {
+        var (window, vm) = Open();
+        vm.NewParameterCommand.Execute(null);
+        var closed = false;
+        window.Closed += (_, _) => closed = true;
+
+        window.Close();
+        Dispatcher.UIThread.RunJobs();
+        var dialog = Assert.IsType<GameBookMaker.Authoring.Views.Dialogs.ConfirmDialog>(Assert.Single(window.OwnedWindows));
+        Assert.False(closed);
+        Click(dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Content as string == "保存せずに閉じる"));
+        Dispatcher.UIThread.RunJobs();
+
+        Assert.True(closed);
+        Assert.False(vm.HasUnsavedChanges);
     }
 }
