@@ -370,7 +370,7 @@ public sealed partial class MainWindowViewModel
             SceneCount = document.Project.Scenes.Count,
             TransitionCount = TotalTransitions
         };
-        await File.WriteAllTextAsync(Path.Combine(folder, "IFManifest.json"), JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
+        File.WriteAllText(Path.Combine(folder, "IFManifest.json"), JsonSerializer.Serialize(manifest, new JsonSerializerOptions { WriteIndented = true }));
         StatusText = $"Wrote BookModel.json + IFManifest.json to {folder}";
     }
 
