@@ -158,3 +158,34 @@ public class PageEditorWindowTests
         Assert.False(vm.HasUnsavedChanges);
     }
 }
+
+public class StoryGraphWindowTests
+{
+    [AvaloniaFact]
+    public void Scene_rows_select_a_scene_for_the_editor_and_a_graph_node_starts_playback()
+    {
+        var sink = new BindingErrorSink();
+        Logger.Sink = sink;
+        var vm = new MainWindowViewModel(SampleProjectFactory.Create());
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        window.GetVisualDescendants().OfType<TabControl>().First().SelectedIndex = 2;
+        window.UpdateLayout();
+        var editor = window.FindControl<StackPanel>("SceneEditorPanel")!;
+
+        var row = editor.GetVisualDescendants().OfType<Border>().First(border => (border.DataContext as Scene)?.CardId == 3);
+        row.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
+        window.UpdateLayout();
+        Assert.Equal(3, vm.SelectedScene!.CardId);
+        Assert.Equal(2, editor.GetVisualDescendants().OfType<TextBox>().Count(box => box.Watermark as string == "ラベル"));
+
+        var node = window.FindControl<ItemsControl>("SceneItems")!.GetVisualDescendants().OfType<TextBlock>()
+            .First(text => text.Text == "書斎の判定");
+        node.RaiseEvent(new TappedEventArgs(InputElement.TappedEvent, null!) { Source = node });
+        node.RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!) { Source = node });
+        Logger.Sink = null;
+
+        Assert.Equal(4, vm.PlaybackScene!.CardId);
+        Assert.True(sink.Errors.Count == 0, string.Join("\n", sink.Errors.Distinct()));
+    }
+}
