@@ -141,6 +141,16 @@ public partial class MainWindow
             [!ItemsControl.ItemsSourceProperty] = new Binding("Edges")
         });
 
+        SceneCanvas.SizeChanged += (_, e) =>
+        {
+            // The layers fill the canvas, so that the cards and lines they place are drawn and dropped on.
+            foreach (var layer in SceneCanvas.Children.OfType<ItemsControl>())
+            {
+                layer.Width = e.NewSize.Width;
+                layer.Height = e.NewSize.Height;
+            }
+        };
+
         void Section(string title, string itemsPath, IDataTemplate template, string? addCommand = null)
         {
             SceneEditorPanel.Children.Add(new TextBlock { Text = title, FontWeight = Avalonia.Media.FontWeight.Bold, Margin = new Thickness(0, 6, 0, 0) });
