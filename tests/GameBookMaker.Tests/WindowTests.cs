@@ -179,6 +179,7 @@ public class StoryGraphWindowTests
         Assert.Equal(3, vm.SelectedScene!.CardId);
         Assert.Equal(2, editor.GetVisualDescendants().OfType<TextBox>().Count(box => box.Watermark as string == "ラベル"));
 
+        Assert.True(window.FindControl<ItemsControl>("SceneItems")!.Bounds.Width > 0);
         var node = window.FindControl<ItemsControl>("SceneItems")!.GetVisualDescendants().OfType<TextBlock>()
             .First(text => text.Text == "書斎の判定");
         node.RaiseEvent(new TappedEventArgs(InputElement.TappedEvent, null!) { Source = node });
