@@ -31,7 +31,7 @@ public partial class MainWindow : Window
 
         if (confirmVm.Result == ConfirmResult.Confirmed)
         {
-            vm.RequestSaveProject?.Invoke();
+            await (vm.RequestSaveProject?.Invoke() ?? Task.CompletedTask);
             Closing -= OnClosing;
             Close();
         }

@@ -11,6 +11,7 @@ using GameBookMaker.Authoring.ViewModels;
 using GameBookMaker.Authoring.Views;
 using GameBookMaker.Core.Models;
 using GameBookMaker.Core.Samples;
+using GameBookMaker.Core.Serialization;
 
 namespace GameBookMaker.Tests;
 
@@ -140,9 +141,11 @@ public class PageEditorWindowTests
     }
 
     [AvaloniaFact]
-    public void Closing_with_unsaved_changes_asks_and_closes_without_saving()
+    public void Closing_with_unsaved_changes_asks_then_saves_and_closes()
     {
         var (window, vm) = Open();
+        var path = Path.Combine(Path.GetTempPath(), $"gbm-close-{Guid.NewGuid():N}.json");
+        vm.PickSaveFile = (_, _) => Task.FromResult<string?>(path);
         vm.NewParameterCommand.Execute(null);
         var closed = false;
         window.Closed += (_, _) => closed = true;
@@ -151,11 +154,13 @@ public class PageEditorWindowTests
         Dispatcher.UIThread.RunJobs();
         var dialog = Assert.IsType<GameBookMaker.Authoring.Views.Dialogs.ConfirmDialog>(Assert.Single(window.OwnedWindows));
         Assert.False(closed);
-        Click(dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Content as string == "保存せずに閉じる"));
+        Click(dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Content as string == "保存して閉じる"));
         Dispatcher.UIThread.RunJobs();
 
         Assert.True(closed);
         Assert.False(vm.HasUnsavedChanges);
+        Assert.Equal(12, ProjectJsonSerializer.Load(path).Parameters.Count);
+        File.Delete(path);
     }
 }
 

@@ -26,12 +26,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public MainWindowViewModel(GameBookProject? project = null)
     {
         if (project is not null) OpenDocument(new BookDocument(project));
-        RequestSaveProject = () => _ = SaveBookAsync();
+        RequestSaveProject = SaveAllAsync;
         NewFragmentCommand = new RelayCommand(_ => NewFragment());
         AddFileCommand = RelayCommand.From(AddFragmentFromFileAsync);
         NewParameterCommand = new RelayCommand(_ => NewParameter());
         RemoveParameterCommand = new RelayCommand(parameter => RemoveParameter(parameter as GameParameter));
-        SaveBookCommand = RelayCommand.From(SaveBookAsync);
+        SaveBookCommand = RelayCommand.From(() => SaveBookAsync());
         ManageBooksCommand = RelayCommand.From(OpenBookFileAsync);
         ShowMediaPropertyCommand = new RelayCommand(_ => ShowMediaProperty());
         PageContentUpCommand = new RelayCommand(_ => MoveSelectedContent(-1));
@@ -61,7 +61,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public Func<ConfirmDialogViewModel, Task>? Confirm { get; set; }
 
-    public Action? RequestSaveProject { get; set; }
+    /// <summary>Saves every book with unsaved changes (the close question's "save and close").</summary>
+    public Func<Task>? RequestSaveProject { get; set; }
 
     public ObservableCollection<BookDocument> OpenDocuments { get; } = new();
 
@@ -304,9 +305,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (SelectedParameter == parameter) SelectedParameter = null;
     }
 
-    public async Task SaveBookAsync()
+    public async Task SaveBookAsync(BookDocument? document = null)
     {
-        var document = ActiveDocument;
+        document ??= ActiveDocument;
         if (document is null) return;
         document.FilePath ??= PickSaveFile is null ? null : await PickSaveFile("ブックを保存", $"{document.Title}.json");
         if (document.FilePath is null) return;
@@ -314,6 +315,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         document.IsDirty = false;
         ActiveHint = $"保存しました: {document.FilePath}";
         Refresh();
+    }
+
+    private async Task SaveAllAsync()
+    {
+        foreach (var document in OpenDocuments.Where(document => document.IsDirty).ToList())
+        {
+            await SaveBookAsync(document);
+        }
     }
 
     private async Task OpenBookFileAsync()
