@@ -191,6 +191,6 @@ public partial class MainWindow
         };
 
         /// <summary>One effect of the choice.</summary>
-        public static object Build_15(IServiceProvider e) => CreateChoiceEffectRow();
+        public static object Build_15(IServiceProvider e) => ChoiceEffectTemplate.Build(null)!;
     }
 }
