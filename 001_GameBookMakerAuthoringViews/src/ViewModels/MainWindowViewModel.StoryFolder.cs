@@ -158,7 +158,7 @@ public sealed partial class MainWindowViewModel
     {
         var project = ActiveDocument?.Project;
         var scenes = project?.Scenes.OrderBy(scene => scene.CardId).ToList() ?? [];
-        var issues = project is null ? [] : ProjectValidator.Validate(project);
+        var issues = Diagnostics;
         var used = project?.Pages.SelectMany(page => page.Contents).Select(content => content.MediaId).ToHashSet() ?? [];
         StoryInfoText = $"{StoryFolder ?? "(未選択)"} / {(string.IsNullOrWhiteSpace(StorySubfolder) ? "sub0" : StorySubfolder)} | {ActiveDocument?.Title} | {scenes.Count} シーン";
         ValidationSummary = $"エラー {issues.Count(issue => issue.Severity == ValidationSeverity.Error)} / 警告 {issues.Count(issue => issue.Severity == ValidationSeverity.Warning)}";
