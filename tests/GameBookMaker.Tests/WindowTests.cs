@@ -1,3 +1,4 @@
+using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
@@ -57,6 +58,60 @@ public class PageEditorWindowTests
     }
 
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+
+    /// <summary>Scrolls the control into view as a user would, then asks the window what a click at its centre hits.</summary>
+    private static bool Reachable(Window window, Control control)
+    {
+        control.BringIntoView();
+        for (var i = 0; i < 3; i++)
+        {
+            window.UpdateLayout();
+            AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Dispatcher.UIThread.RunJobs();
+        }
+
+        var centre = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
+        return window.InputHitTest(centre) is Visual hit && (hit == control || hit.GetVisualAncestors().Contains(control));
+    }
+
+    [AvaloniaFact]
+    public void Every_page_editor_control_is_reachable_in_the_default_window_and_ctrl_u_d_move_the_content()
+    {
+        var (window, vm) = Open();
+        var png = TestFiles.Png(Path.Combine(Path.GetTempPath(), $"gbm-reach-{Guid.NewGuid():N}.png"), 40, 30);
+        vm.PickFiles = (_, _) => Task.FromResult<IReadOnlyList<string>>([png]);
+        vm.SelectedPageContentIndex = 0;
+        vm.PageContentInsertMsgCommand.Execute(null);
+        window.FindControl<Expander>("SoundExpander")!.IsExpanded = true;
+        window.FindControl<Expander>("PreviewExpander")!.IsExpanded = true;
+        window.UpdateLayout();
+        List<Control> All(Func<Control, bool> match) => window.GetVisualDescendants().OfType<Control>().Where(match).ToList();
+        Control First(Func<Control, bool> match) => All(match).First();
+        Button Named(string content) => (Button)First(control => control is Button button && button.Content as string == content);
+
+        Assert.True(Reachable(window, Named("+image")));
+        Click(Named("+image"));
+        window.UpdateLayout();
+        var controls = new[] { "新規PJ", "新規作成", "エディタを閉じる", "保存PJ", "ファイル管理", "Add", "Del", "+se", "+bgm", "ファイル名", "サイズ", "画面比", "配置", "このメディアを削除", "+" }
+            .Select(Named).Cast<Control>().Concat(
+            [
+                First(control => control is Button { Tag: FragmentListItem }),
+                First(control => control is DragButton && control.FindAncestorOfType<ItemsRepeater>()?.Name == "PageItems"),
+                First(control => control is TextBox && control.IsEffectivelyVisible && control.FindAncestorOfType<ReflectableStackPanel>() != null),
+                First(control => control is Button { Tag: ParameterListItem }),
+                window.FindControl<TextBox>("PreviewStateTag")!,
+            ]);
+        Assert.Empty(controls.Where(control => !Reachable(window, control)).Select(control => (control as ContentControl)?.Content ?? control.Name));
+
+        window.KeyPressQwerty(PhysicalKey.U, RawInputModifiers.Control);
+        Assert.Equal((0, PageContentType.Dialogue, ""), (vm.SelectedPageContentIndex, vm.SelectedPage!.Contents[0].Type, vm.SelectedPage.Contents[0].Dialogue));
+        var menu = First(control => control.ContextMenu != null).ContextMenu!;
+        menu.Open();
+        menu.Close();
+        window.KeyPressQwerty(PhysicalKey.D, RawInputModifiers.Control);
+        Assert.Equal((1, "hello"), (vm.SelectedPageContentIndex, vm.SelectedPage.Contents[0].Dialogue));
+        File.Delete(png);
+    }
 
     [AvaloniaFact]
     public void Clicking_a_fragment_selects_its_page_and_the_list_follows_the_search()
