@@ -72,19 +72,23 @@ public sealed class PageEditorTests : IDisposable
     }
 
     [Fact]
-    public async Task Closing_a_changed_book_asks_and_cancel_keeps_it()
+    public async Task Closing_a_changed_book_asks_and_cancel_or_a_cancelled_save_keeps_it()
     {
         var vm = WithPages("a");
-        var answers = new Queue<ConfirmResult>([ConfirmResult.Cancelled, ConfirmResult.Secondary]);
+        var answers = new Queue<ConfirmResult>([ConfirmResult.Cancelled, ConfirmResult.Confirmed, ConfirmResult.Secondary]);
         vm.Confirm = question =>
         {
             question.Result = answers.Dequeue();
             return Task.CompletedTask;
         };
+        vm.PickSaveFile = (_, _) => Task.FromResult<string?>(null);
         vm.NewParameterCommand.Execute(null);
 
         await vm.CloseActiveDocumentAsync();
         Assert.Single(vm.OpenDocuments);
+        // "Save and close", then the save dialog cancelled: the book stays open with its changes.
+        await vm.CloseActiveDocumentAsync();
+        Assert.True(Assert.Single(vm.OpenDocuments).IsDirty);
         await vm.CloseActiveDocumentAsync();
         Assert.Empty(vm.OpenDocuments);
         Assert.Null(vm.ActiveDocument);

@@ -345,6 +345,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             await Confirm(question);
             if (question.Result == ConfirmResult.Confirmed) await SaveBookAsync();
             else if (question.Result != ConfirmResult.Secondary) return;
+            if (question.Result == ConfirmResult.Confirmed && document.IsDirty) return;
         }
 
         OpenDocuments.Remove(document);
