@@ -44,6 +44,13 @@ public sealed class StoryGraphTests : IDisposable
         Assert.Equal(2, _vm.OpenDocuments.Count);
         Assert.Equal(7, _vm.Scenes.Count);
         Assert.Equal(["奥の扉へ進む", "ここで調査を終える"], Card(3).Choices.Select(choice => choice.Label));
+
+        // A file that is not an EPUB opens nothing, and the status says why.
+        File.Delete(path);
+        using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create)) zip.CreateEntry("notes.txt");
+        _vm.ImportEpubCommand.Execute(null);
+        Assert.Equal(2, _vm.OpenDocuments.Count);
+        Assert.Equal($"Import failed {path}: EPUB に META-INF/container.xml がありません。", _vm.StatusText);
     }
 
     [Fact]

@@ -249,4 +249,33 @@ public class StoryGraphWindowTests
         Assert.Equal(4, vm.PlaybackScene!.CardId);
         Assert.True(sink.Errors.Count == 0, string.Join("\n", sink.Errors.Distinct()));
     }
+
+    [AvaloniaFact]
+    public void A_refresh_keeps_the_edited_scene_and_the_targets_chosen_in_its_editor()
+    {
+        var folder = Directory.CreateTempSubdirectory("gbm-targets-");
+        var vm = new MainWindowViewModel(SampleProjectFactory.Create()) { PickFolder = _ => Task.FromResult<string?>(folder.FullName) };
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        window.GetVisualDescendants().OfType<TabControl>().First().SelectedIndex = 2;
+        window.UpdateLayout();
+        window.GetVisualDescendants().OfType<ListBox>().Single(list => list.ItemsSource == vm.FilteredPaletteRefs).SelectedIndex = 0;
+        var editor = window.FindControl<StackPanel>("SceneEditorPanel")!;
+        editor.GetVisualDescendants().OfType<Border>().First(border => (border.DataContext as Scene)?.CardId == 3)
+            .RaiseEvent(new TappedEventArgs(InputElement.DoubleTappedEvent, null!));
+        window.UpdateLayout();
+        var target = editor.GetVisualDescendants().OfType<ComboBox>().First(box => box.ItemsSource == vm.SceneTargetOptions);
+        target.SelectedItem = vm.Scenes.Single(scene => scene.CardId == 7);
+
+        vm.ValidateCommand.Execute(null);
+        vm.Change(() => vm.Scenes.Add(new Scene { CardId = 8, AuthorTitle = "new" }));
+        window.UpdateLayout();
+        vm.ExportJsonCommand.Execute(null);
+
+        Assert.Equal(3, vm.SelectedScene!.CardId);
+        var written = ProjectJsonSerializer.Load(Path.Combine(folder.FullName, "BookModel.json"));
+        var card = written.Scenes.ToDictionary(scene => scene.Id, scene => scene.CardId);
+        Assert.Equal([7, 6], written.Scenes.Single(scene => scene.CardId == 3).Choices.Select(choice => card[choice.Next!]));
+        folder.Delete(true);
+    }
 }

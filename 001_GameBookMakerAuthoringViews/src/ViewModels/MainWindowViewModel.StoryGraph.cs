@@ -2,6 +2,7 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Text.Json;
 using System.Windows.Input;
+using System.Xml;
 using Avalonia;
 using Avalonia.Media;
 using GameBookMaker.Core.Interpreter;
@@ -24,6 +25,7 @@ public sealed partial class MainWindowViewModel
     private string _newSceneRole = nameof(SceneRole.Normal);
     private string _newSceneType = "";
     private PaletteRef? _selectedPaletteRef;
+    private Scene? _paletteScene;
     private Scene? _selectedScene;
     private string _statusText = "";
 
@@ -75,7 +77,8 @@ public sealed partial class MainWindowViewModel
 
     public ObservableCollection<GameParameter> Parameters => ActiveDocument?.Parameters ?? [];
 
-    public IEnumerable<Scene> SceneTargetOptions => Scenes.OrderBy(scene => scene.CardId);
+    /// <summary>The choices' targets: the book's own scene list, so that a refresh hands the target boxes the same list and keeps what they show.</summary>
+    public ObservableCollection<Scene> SceneTargetOptions => Scenes;
 
     public IReadOnlyList<EffectKind> EffectKindOptions { get; } = Enum.GetValues<EffectKind>();
 
@@ -108,7 +111,10 @@ public sealed partial class MainWindowViewModel
         set
         {
             SetField(ref _selectedPaletteRef, value);
-            if (value is not null) SelectedScene = value.Scene;
+            // A refresh hands the list's selection back as an equal entry: only another scene moves the editor.
+            if (value is null || value.Scene == _paletteScene) return;
+            _paletteScene = value.Scene;
+            SelectedScene = value.Scene;
         }
     }
 
@@ -384,8 +390,15 @@ public sealed partial class MainWindowViewModel
     private async Task ImportEpubAsync()
     {
         if (PickFiles is null || (await PickFiles("EPUB を読み込む", false)).FirstOrDefault() is not { } path) return;
-        OpenDocument(new BookDocument(EpubImporter.Import(path)));
-        StatusText = $"Imported {path}: {Scenes.Count} scene(s)";
+        try
+        {
+            OpenDocument(new BookDocument(EpubImporter.Import(path)));
+            StatusText = $"Imported {path}: {Scenes.Count} scene(s)";
+        }
+        catch (Exception exception) when (exception is InvalidDataException or XmlException or IOException or InvalidOperationException or KeyNotFoundException)
+        {
+            StatusText = $"Import failed {path}: {exception.Message}";
+        }
     }
 
     private void RefreshStoryGraph()
