@@ -56,6 +56,26 @@ public sealed class StoryFolderTests : IDisposable
     }
 
     [Fact]
+    public void Import_of_a_subfolder_written_from_the_same_book_gives_its_scenes_new_ids_and_its_links_follow()
+    {
+        var sub0 = Path.Combine(_folder.FullName, "sub0");
+        _vm.StoryFolder = _folder.FullName;
+        _vm.WriteBookCommand.Execute(null);
+        _vm.StorySubfolder = "mybook";
+        _vm.PickFolder = _ => Task.FromResult<string?>(sub0);
+
+        _vm.OpenImportBookDialogCommand.Execute(null);
+
+        Assert.Equal($"取り込みました: 7 シーン ({sub0})", _vm.ActiveHint);
+        Assert.Equal(14, _vm.Scenes.Select(scene => scene.Id).Distinct().Count());
+        Assert.Equal(_vm.Scenes.Single(scene => scene.CardId == 9).Id, _vm.Scenes.Single(scene => scene.CardId == 8).DefaultNext);
+        _vm.Undo.Execute(null);
+        Assert.Equal(7, _vm.Scenes.Count);
+        _vm.Redo.Execute(null);
+        Assert.Equal(14, _vm.Scenes.Select(scene => scene.Id).Distinct().Count());
+    }
+
+    [Fact]
     public void Test_run_asks_first_when_unsaved_and_starts_playback_at_the_title()
     {
         var asked = 0;

@@ -111,12 +111,20 @@ public sealed partial class MainWindowViewModel
             return Path.GetFileName(source);
         }
 
+        // An imported scene whose id is taken gets a new one, and the imported links follow it.
+        var taken = document.Project.Scenes.Select(scene => scene.Id).ToHashSet();
+        var ids = imported.Scenes.ToDictionary(scene => scene.Id, scene => taken.Contains(scene.Id) ? Guid.NewGuid().ToString("N") : scene.Id);
+        string? Follow(string? next) => next is not null && ids.TryGetValue(next, out var id) ? id : next;
         Change(() =>
         {
             var nextCard = document.Project.Scenes.Select(scene => scene.CardId).DefaultIfEmpty(0).Max();
             foreach (var scene in imported.Scenes.OrderBy(scene => scene.CardId))
             {
                 scene.CardId = ++nextCard;
+                scene.Id = ids[scene.Id];
+                scene.DefaultNext = Follow(scene.DefaultNext);
+                foreach (var choice in scene.Choices) choice.Next = Follow(choice.Next);
+                foreach (var tier in scene.DiceCheck?.Tiers ?? []) tier.Next = Follow(tier.Next);
                 foreach (var attachment in scene.MediaAttachments) attachment.SourcePath = Resolve(attachment.SourcePath);
                 document.Project.Scenes.Add(scene);
             }
