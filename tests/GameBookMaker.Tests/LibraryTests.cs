@@ -201,7 +201,7 @@ public sealed class LibraryTests : IDisposable
     {
         var project = new GameBookProject();
         project.Pages.Add(new Page { Label = "one", Contents = { new PageContent { Dialogue = "はじまり" } } });
-        project.Pages.Add(new Page { Label = "two", Dialogue = "おわり" });
+        project.Pages.Add(new Page { Label = "two", Dialogue = "おしまい" });
         var sources = NarrativeSource.FromProject(project);
         var output = Path.Combine(_folder.FullName, "book.mp4");
 
@@ -214,5 +214,20 @@ public sealed class LibraryTests : IDisposable
         })!;
         var duration = double.Parse((await probe.StandardOutput.ReadToEndAsync()).Trim(), CultureInfo.InvariantCulture);
         Assert.InRange(duration, 2.9, 3.2);
+
+        // Texts of the same length drawn as boxes would give the same frame: the glyphs must differ.
+        byte[] Frame(string at)
+        {
+            var ffmpeg = Process.Start(new ProcessStartInfo("ffmpeg", ["-v", "error", "-ss", at, "-i", output, "-frames:v", "1", "-f", "rawvideo", "-pix_fmt", "gray", "-"])
+            {
+                RedirectStandardOutput = true
+            })!;
+            var frame = new MemoryStream();
+            ffmpeg.StandardOutput.BaseStream.CopyTo(frame);
+            ffmpeg.WaitForExit();
+            return frame.ToArray();
+        }
+
+        Assert.InRange(Frame("0.5").Zip(Frame("2")).Count(pixel => Math.Abs(pixel.First - pixel.Second) > 64), 500, int.MaxValue);
     }
 }
