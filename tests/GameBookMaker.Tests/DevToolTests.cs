@@ -1,4 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using GameBookMaker.Authoring.ViewModels;
+using GameBookMaker.Authoring.Views;
 using GameBookMaker.Core.Diagnostics;
 using GameBookMaker.Core.Models;
 using GameBookMaker.Core.Samples;
@@ -34,10 +38,13 @@ public sealed class DevToolTests : IDisposable
         Assert.True(new FileInfo(video).Length > 0);
     }
 
-    [Fact]
-    public void Dice_corrections_need_a_parameter_and_are_added_to_the_book_and_removed()
+    [AvaloniaFact]
+    public void Dice_corrections_need_a_parameter_are_added_to_the_book_edited_as_changes_and_removed()
     {
         var vm = new MainWindowViewModel(SampleProjectFactory.Create());
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        window.GetVisualDescendants().OfType<TabControl>().First().SelectedIndex = 3;
 
         vm.CreateDiceCorrectionCommand.Execute(null);
         Assert.Empty(vm.DiceCorrections);
@@ -49,7 +56,20 @@ public sealed class DevToolTests : IDisposable
         Assert.Equal("str", correction.ParameterId);
         Assert.True(vm.ActiveDocument.IsDirty);
 
-        vm.RemoveDiceCorrectionCommand.Execute(correction);
+        // Each field edited in the window is one change of the book's history.
+        window.UpdateLayout();
+        var fields = window.GetVisualDescendants().OfType<Grid>().First(grid => grid.DataContext == correction && grid.ColumnDefinitions.Count == 4).Children;
+        var changes = vm.ActiveDocument.ChangeCount;
+        fields[0].Focus();
+        ((TextBox)fields[0]).Text = "<";
+        fields[2].Focus();
+        ((NumericUpDown)fields[2]).Value = 2;
+        window.GetVisualDescendants().OfType<Button>().First(button => (button.Content as string)!.StartsWith("アニメーション")).Focus();
+        Assert.Equal((changes + 2, "<", 2), (vm.ActiveDocument.ChangeCount, correction.Operator, correction.RollModifier));
+        vm.Undo.Execute(null);
+        Assert.Equal(("<", 0), (vm.DiceCorrections[0].Operator, vm.DiceCorrections[0].RollModifier));
+
+        vm.RemoveDiceCorrectionCommand.Execute(vm.DiceCorrections[0]);
         Assert.Empty(vm.DiceCorrections);
     }
 
