@@ -61,12 +61,15 @@ public sealed class LibraryTests : IDisposable
     [Fact]
     public void Html_export_shows_the_dice_success_rate_and_links_by_card()
     {
-        var path = HtmlExporter.Export(SampleProjectFactory.Create(), _folder.FullName);
+        var project = SampleProjectFactory.Create();
+        var path = HtmlExporter.Export(project, _folder.FullName);
         var html = File.ReadAllText(path);
 
-        Assert.Contains("成功率: 41.7% (15/36)", html);
+        Assert.Contains("2d6で 合計が 8 以上なら成功。成功率: 41.7% (15/36)", html);
         Assert.Contains("成功: <a href=\"#scene-5\">5へ</a> / 失敗: <a href=\"#scene-6\">6へ</a>", html);
         Assert.Contains("<article id=\"scene-7\" class=\"ending\">", html);
+        project.Scenes.Single(scene => scene.DiceCheck is not null).DiceCheck!.Comparator = DiceComparator.LessThan;
+        Assert.Contains("2d6で 合計が 8 未満なら成功。成功率: 58.3% (21/36)", HtmlExporter.Render(project));
     }
 
     [Theory]

@@ -60,17 +60,18 @@ public sealed class StoryFolderTests : IDisposable
     {
         var sub0 = Path.Combine(_folder.FullName, "sub0");
         _vm.StoryFolder = _folder.FullName;
+        _vm.Change(() => _vm.Scenes.Add(new Scene { Id = _vm.Scenes[6].Id, CardId = 8, AuthorTitle = "写し", Role = SceneRole.Ending }));
         _vm.WriteBookCommand.Execute(null);
         _vm.StorySubfolder = "mybook";
         _vm.PickFolder = _ => Task.FromResult<string?>(sub0);
 
         _vm.OpenImportBookDialogCommand.Execute(null);
 
-        Assert.Equal($"取り込みました: 7 シーン ({sub0})", _vm.ActiveHint);
+        Assert.Equal($"取り込みました: 8 シーン ({sub0})", _vm.ActiveHint);
         Assert.Equal(14, _vm.Scenes.Select(scene => scene.Id).Distinct().Count());
-        Assert.Equal(_vm.Scenes.Single(scene => scene.CardId == 9).Id, _vm.Scenes.Single(scene => scene.CardId == 8).DefaultNext);
+        Assert.Equal(_vm.Scenes.Single(scene => scene.CardId == 10).Id, _vm.Scenes.Single(scene => scene.CardId == 9).DefaultNext);
         _vm.Undo.Execute(null);
-        Assert.Equal(7, _vm.Scenes.Count);
+        Assert.Equal(8, _vm.Scenes.Count);
         _vm.Redo.Execute(null);
         Assert.Equal(14, _vm.Scenes.Select(scene => scene.Id).Distinct().Count());
     }

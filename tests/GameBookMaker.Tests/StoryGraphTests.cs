@@ -77,6 +77,16 @@ public sealed class StoryGraphTests : IDisposable
         Assert.Empty(Card(4).OnEnter);
         Assert.Equal(0, _vm.Errors);
         Assert.Contains(_vm.Scenes, scene => scene.EndingType == "dead_end");
+
+        // Two scenes sharing an id (a hand-edited file) are reported, and the graph and the EPUB export still work.
+        _vm.Change(() => _vm.Scenes.Add(new Scene { Id = Card(2).Id, CardId = 9, AuthorTitle = "写し", Role = SceneRole.Ending }));
+        _vm.ValidateCommand.Execute(null);
+        Assert.Equal((1, $"シーンIDが重複しています: {Card(2).Id}"), (_vm.Errors, _vm.Diagnostics[0].Message));
+        Assert.Equal(8, _vm.FilteredGraphScenes.Count);
+        var path = Path.Combine(_folder.FullName, "copy.epub");
+        _vm.PickSaveFile = (_, _) => Task.FromResult<string?>(path);
+        _vm.ExportEpubCommand.Execute(null);
+        Assert.Equal($"Exported {path}", _vm.StatusText);
     }
 
     [Fact]

@@ -113,7 +113,7 @@ public sealed partial class MainWindowViewModel
 
         // An imported scene whose id is taken gets a new one, and the imported links follow it.
         var taken = document.Project.Scenes.Select(scene => scene.Id).ToHashSet();
-        var ids = imported.Scenes.ToDictionary(scene => scene.Id, scene => taken.Contains(scene.Id) ? Guid.NewGuid().ToString("N") : scene.Id);
+        var ids = imported.Scenes.DistinctBy(scene => scene.Id).ToDictionary(scene => scene.Id, scene => taken.Contains(scene.Id) ? Guid.NewGuid().ToString("N") : scene.Id);
         string? Follow(string? next) => next is not null && ids.TryGetValue(next, out var id) ? id : next;
         Change(() =>
         {

@@ -414,7 +414,7 @@ public sealed partial class MainWindowViewModel
                 .Select(issue => issue.Severity.ToString()).OrderBy(severity => severity).FirstOrDefault() ?? "OK"))
             .ToList();
         FilteredGraphScenes = ordered.Where(scene => Matches(scene, StoryGraphFilter)).Select(scene => new GraphNode(scene)).ToList();
-        var nodes = FilteredGraphScenes.ToDictionary(node => node.Scene.Id);
+        var nodes = FilteredGraphScenes.DistinctBy(node => node.Scene.Id).ToDictionary(node => node.Scene.Id);
         Edges = FilteredGraphScenes.SelectMany(node => node.Scene.Links()
                 .Where(link => nodes.ContainsKey(link.ToSceneId))
                 .Select(link => new GraphEdge(node, nodes[link.ToSceneId], link)))

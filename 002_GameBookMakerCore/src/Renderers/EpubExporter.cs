@@ -16,7 +16,7 @@ public static class EpubExporter
     {
         var excluded = new List<string>();
         var scenes = project.Scenes.OrderBy(scene => scene.CardId).ToList();
-        var ids = scenes.ToDictionary(scene => scene.Id, scene => scene.CardId);
+        var ids = scenes.DistinctBy(scene => scene.Id).ToDictionary(scene => scene.Id, scene => scene.CardId);
         var images = new List<(string Name, string Source)>();
         var body = new StringBuilder();
 

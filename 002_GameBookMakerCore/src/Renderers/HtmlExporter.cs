@@ -39,7 +39,7 @@ public static class HtmlExporter
                 var success = scene.DiceCheck.Tiers.FirstOrDefault(tier => tier.Id == "success");
                 var failure = scene.DiceCheck.Tiers.FirstOrDefault(tier => tier.Id == "failure");
                 html.AppendLine("<div class=\"dice\">");
-                html.AppendLine($"2d6で {FormatComparator(scene.DiceCheck)} {scene.DiceCheck.BaseTarget} なら成功。成功率: {DiceEngine.FormatSuccessRate(scene.DiceCheck)}<br>");
+                html.AppendLine($"2d6で 合計が {scene.DiceCheck.BaseTarget} {FormatComparator(scene.DiceCheck)}なら成功。成功率: {DiceEngine.FormatSuccessRate(scene.DiceCheck)}<br>");
                 html.AppendLine($"成功: {RenderSceneLink(project, success?.Next)} / 失敗: {RenderSceneLink(project, failure?.Next)}");
                 html.AppendLine("</div>");
             }
@@ -73,10 +73,10 @@ public static class HtmlExporter
 
     private static string FormatComparator(DiceCheck check) => check.Comparator switch
     {
-        DiceComparator.OrAbove => "合計が",
-        DiceComparator.LessThan => "合計が",
-        DiceComparator.LessOrEqual => "合計が",
-        _ => "合計が"
+        DiceComparator.OrAbove => "以上",
+        DiceComparator.LessThan => "未満",
+        DiceComparator.LessOrEqual => "以下",
+        _ => "以上"
     };
 
     private static string Escape(string value) => System.Net.WebUtility.HtmlEncode(value);

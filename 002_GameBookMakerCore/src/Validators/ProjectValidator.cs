@@ -16,6 +16,11 @@ public static class ProjectValidator
             return issues;
         }
 
+        foreach (var duplicate in project.Scenes.GroupBy(scene => scene.Id, StringComparer.Ordinal).Where(group => group.Count() > 1))
+        {
+            issues.Add(new ValidationIssue(ValidationSeverity.Error, $"シーンIDが重複しています: {duplicate.Key}", duplicate.Key));
+        }
+
         var titleCount = project.Scenes.Count(scene => scene.Role == SceneRole.Title);
         if (titleCount != 1)
         {
@@ -132,7 +137,7 @@ public static class ProjectValidator
             return project.Scenes;
         }
 
-        var scenes = project.Scenes.ToDictionary(scene => scene.Id, StringComparer.Ordinal);
+        var scenes = project.Scenes.DistinctBy(scene => scene.Id, StringComparer.Ordinal).ToDictionary(scene => scene.Id, StringComparer.Ordinal);
         var reached = new HashSet<string>(StringComparer.Ordinal);
         var queue = new Queue<string>();
         queue.Enqueue(startScene.Id);
