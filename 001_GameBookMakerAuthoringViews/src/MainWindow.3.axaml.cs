@@ -52,7 +52,7 @@ public partial class MainWindow : Window
         // ページリスト再描画
         if (_vm?.ActiveDocument != null)
         {
-            _vm.ActiveDocument.Pages.CollectionChanged += (_, _) => RebuildPageItems();
+            _vm.ActiveDocument.Pages.CollectionChanged += ActiveDocumentPages_CollectionChanged;
         }
 
         if (_vm != null)
@@ -65,7 +65,8 @@ public partial class MainWindow : Window
                     // ActiveDocument の Pages 変更監視を再登録
                     if (_vm.ActiveDocument != null)
                     {
-                        _vm.ActiveDocument.Pages.CollectionChanged += (_, _) => RebuildPageItems();
+                        _vm.ActiveDocument.Pages.CollectionChanged -= ActiveDocumentPages_CollectionChanged;
+                        _vm.ActiveDocument.Pages.CollectionChanged += ActiveDocumentPages_CollectionChanged;
                     }
                     RebuildPageItems();
                     RebuildParameterItems();
@@ -91,6 +92,8 @@ public partial class MainWindow : Window
             return new FragmentListItem(f, label, fileName);
         }).ToList();
     }
+
+    private void ActiveDocumentPages_CollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) => RebuildPageItems();
 
     private void RebuildPageItems()
     {
@@ -379,7 +382,7 @@ public partial class MainWindow : Window
         RebuildParameterItems();
         SetFocusArea(FocusArea.Pages);
 
-        if (_vm?.SelectedPageContentIndex is > 0 or null)
+        if (_vm?.SelectedPageContentIndex is >= 0 or null)
         {
             return;
         }

@@ -11,7 +11,7 @@ public partial class MainWindow : Window
 {
     private void GraphNode_DoubleTapped(object? sender, TappedEventArgs e)
     {
-        if (e.Source is Visual source && source.GetVisualParent() is not Button)
+        if (e.Source is Visual source && source.FindAncestorOfType<Button>(true) is null)
         {
             if (DataContext is MainWindowViewModel vm)
                 vm.StartPlaybackFromSelectedScene();
