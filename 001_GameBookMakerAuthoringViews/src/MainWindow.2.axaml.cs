@@ -48,7 +48,7 @@ public partial class MainWindow : Window
 
             ReflectionBinding FromWindow(string path) => new ReflectionBinding("DataContext." + path)
             {
-                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+                RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical }
             };
 
             T AddCell<T>(T control, int column) where T : Control

@@ -196,7 +196,7 @@ public partial class MainWindow : Window
     private static ReflectionBinding CreateWindowContextBinding(string member) =>
         new ReflectionBinding($"DataContext.{member}")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) },
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical },
         };
 
     #region コードビハインド v1.88

@@ -148,7 +148,8 @@ public partial class MainWindow : Window
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
                 {
-                    AncestorType = typeof(Window)
+                    AncestorType = typeof(Window),
+                    Tree = TreeType.Logical
                 }
             };
         }

@@ -41,7 +41,7 @@ public partial class MainWindow
     private static Binding WindowBinding(string path) =>
         new Binding($"DataContext.{path}")
         {
-            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window) }
+            RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical }
         };
 
     private static Control CreateChoiceEffectRow()

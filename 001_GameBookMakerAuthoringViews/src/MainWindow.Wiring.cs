@@ -118,6 +118,9 @@ public partial class MainWindow
             {
                 Canvas.SetLeft(e.Container, node.X);
                 Canvas.SetTop(e.Container, node.Y);
+                // The canvas holds every card, so that the graph's scroll viewer reaches them.
+                SceneCanvas.MinWidth = Math.Max(SceneCanvas.MinWidth, node.X + 280);
+                SceneCanvas.MinHeight = Math.Max(SceneCanvas.MinHeight, node.Y + 180);
             }
         };
         SceneItems.Tapped += (_, e) =>
@@ -154,7 +157,12 @@ public partial class MainWindow
         void Section(string title, string itemsPath, IDataTemplate template, string? addCommand = null)
         {
             SceneEditorPanel.Children.Add(new TextBlock { Text = title, FontWeight = Avalonia.Media.FontWeight.Bold, Margin = new Thickness(0, 6, 0, 0) });
-            SceneEditorPanel.Children.Add(new ItemsControl { ItemTemplate = template, [!ItemsControl.ItemsSourceProperty] = new Binding(itemsPath) });
+            SceneEditorPanel.Children.Add(new ScrollViewer
+            {
+                HorizontalScrollBarVisibility = Avalonia.Controls.Primitives.ScrollBarVisibility.Auto,
+                Margin = new Thickness(0, 0, 16, 0),
+                Content = new ItemsControl { ItemTemplate = template, [!ItemsControl.ItemsSourceProperty] = new Binding(itemsPath) },
+            });
             if (addCommand != null)
             {
                 SceneEditorPanel.Children.Add(new Button { Content = "追加", [!Button.CommandProperty] = new Binding(addCommand) });

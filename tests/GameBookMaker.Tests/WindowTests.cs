@@ -60,9 +60,17 @@ public class PageEditorWindowTests
     private static void Click(Button button) => button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
 
     /// <summary>Scrolls the control into view as a user would, then asks the window what a click at its centre hits.</summary>
-    private static bool Reachable(Window window, Control control)
+    internal static bool Reachable(Window window, Control control)
     {
         control.BringIntoView();
+        window.UpdateLayout();
+        // A scroll viewer inside another keeps the request: each outer one is asked for the control's place in the inner one.
+        foreach (var viewer in control.GetVisualAncestors().OfType<ScrollViewer>().SkipLast(1))
+        {
+            viewer.BringIntoView(new Rect(control.TranslatePoint(default, viewer)!.Value, control.Bounds.Size));
+            window.UpdateLayout();
+        }
+
         for (var i = 0; i < 3; i++)
         {
             window.UpdateLayout();
@@ -277,5 +285,31 @@ public class StoryGraphWindowTests
         var card = written.Scenes.ToDictionary(scene => scene.Id, scene => scene.CardId);
         Assert.Equal([7, 6], written.Scenes.Single(scene => scene.CardId == 3).Choices.Select(choice => card[choice.Next!]));
         folder.Delete(true);
+    }
+
+    [AvaloniaFact]
+    public void Story_folder_and_graph_controls_are_reachable_and_tabs_switch_away_from_an_edited_scene()
+    {
+        var vm = new MainWindowViewModel(SampleProjectFactory.Create()) { StoryFolder = Path.GetTempPath() };
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        vm.SelectedScene = vm.Scenes.Single(scene => scene.CardId == 3);
+        vm.Change(() => vm.SelectedScene.OnEnter.Add(new Effect { Target = "hp", Value = "1" }));
+        var tabs = window.GetVisualDescendants().OfType<TabControl>().First();
+        List<Control> Unreachable(Func<Control, bool> match) => window.GetVisualDescendants().OfType<Control>()
+            .Where(control => control.IsEffectivelyVisible && match(control)).ToList().Where(control => !PageEditorWindowTests.Reachable(window, control)).ToList();
+
+        tabs.SelectedIndex = 1;
+        window.UpdateLayout();
+        Assert.Empty(Unreachable(control => control is Button { Content: "読み込み" or "書き込み" or "他のサブフォルダから読み込み…" }));
+        tabs.SelectedIndex = 2;
+        window.UpdateLayout();
+        Assert.Empty(Unreachable(control => control is Button { Content: "New Scene" or "New" or "X" } or Border { DataContext: GraphNode }));
+
+        // Leaving the tab detaches the scene editor's boxes: the program goes on and the choices keep their targets.
+        var targets = string.Join(",", vm.SelectedScene.Choices.Select(choice => choice.Next));
+        tabs.SelectedIndex = 3;
+        window.UpdateLayout();
+        Assert.Equal((targets, "hp"), (string.Join(",", vm.SelectedScene.Choices.Select(choice => choice.Next)), vm.SelectedScene.OnEnter[0].Target));
     }
 }
