@@ -32,6 +32,7 @@ public partial class MainWindow : Window
         if (confirmVm.Result == ConfirmResult.Confirmed)
         {
             await (vm.RequestSaveProject?.Invoke() ?? Task.CompletedTask);
+            if (vm.HasUnsavedChanges) return;
             Closing -= OnClosing;
             Close();
         }

@@ -208,17 +208,26 @@ public class PageEditorWindowTests
     {
         var (window, vm) = Open();
         var path = Path.Combine(Path.GetTempPath(), $"gbm-close-{Guid.NewGuid():N}.json");
-        vm.PickSaveFile = (_, _) => Task.FromResult<string?>(path);
+        string? answer = null;
+        vm.PickSaveFile = (_, _) => Task.FromResult(answer);
         vm.NewParameterCommand.Execute(null);
         var closed = false;
         window.Closed += (_, _) => closed = true;
+        void CloseAndSave()
+        {
+            window.Close();
+            Dispatcher.UIThread.RunJobs();
+            var dialog = Assert.IsType<GameBookMaker.Authoring.Views.Dialogs.ConfirmDialog>(Assert.Single(window.OwnedWindows));
+            Assert.False(closed);
+            Click(dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Content as string == "保存して閉じる"));
+            Dispatcher.UIThread.RunJobs();
+        }
 
-        window.Close();
-        Dispatcher.UIThread.RunJobs();
-        var dialog = Assert.IsType<GameBookMaker.Authoring.Views.Dialogs.ConfirmDialog>(Assert.Single(window.OwnedWindows));
+        // A save dialog cancelled after "保存して閉じる" keeps the window and the changed book.
+        CloseAndSave();
         Assert.False(closed);
-        Click(dialog.GetVisualDescendants().OfType<Button>().Single(button => button.Content as string == "保存して閉じる"));
-        Dispatcher.UIThread.RunJobs();
+        answer = path;
+        CloseAndSave();
 
         Assert.True(closed);
         Assert.False(vm.HasUnsavedChanges);
