@@ -18,6 +18,7 @@ namespace GameBookMaker.Authoring.Views;
 
 /// <summary>
 /// メインウィンドウ View。
+/// MainWindow.axaml のコードビハインド。
 /// </summary>
 public partial class MainWindow : Window
 {
