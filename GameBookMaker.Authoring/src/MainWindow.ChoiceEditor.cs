@@ -15,9 +15,9 @@ namespace GameBookMaker.Authoring.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class CodeTemplates
     {
-        public static object Build_12(IServiceProvider e)
+        public static object BuildChoiceEditor(IServiceProvider services)
         {
             var root = new Border
             {
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
                 [!ItemsControl.ItemsSourceProperty] = FromWindow("DataContext.Parameters"),
                 [!SelectingItemsControl.SelectedValueProperty] = new Binding("CorrectionParameterId", BindingMode.TwoWay),
                 SelectedValueBinding = new Binding("Id"),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_13(e))
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildParameterName(services))
             });
             correctionGrid.Children.Add(new NumericUpDown
             {
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
                 [!ItemsControl.ItemsSourceProperty] = FromWindow("DataContext.SceneTargetOptions"),
                 [!SelectingItemsControl.SelectedValueProperty] = new Binding("Next", BindingMode.TwoWay),
                 SelectedValueBinding = new Binding("Id"),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_14(e))
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildSceneTarget(services))
             });
 
             panel.Children.Add(new TextBox
@@ -122,7 +122,7 @@ public partial class MainWindow : Window
             panel.Children.Add(new ItemsControl
             {
                 [!ItemsControl.ItemsSourceProperty] = new Binding("Effects"),
-                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)Build_15(e))
+                ItemTemplate = new FuncDataTemplate<object>((_, _) => (Control)BuildChoiceEffect(services))
             });
 
             panel.Children.Add(new Button

@@ -10,9 +10,9 @@ namespace GameBookMaker.Authoring.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class CodeTemplates
     {
-        public static object Build_5(IServiceProvider e)
+        public static object BuildParameterRow(IServiceProvider services)
         {
             var border = new Border
             {

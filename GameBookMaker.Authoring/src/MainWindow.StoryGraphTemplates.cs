@@ -13,11 +13,11 @@ namespace GameBookMaker.Authoring.Views;
 
 public partial class MainWindow : Window
 {
-    private partial class XamlClosure_1
+    private partial class CodeTemplates
     {
-        public static object Build_21(IServiceProvider e)
+        public static object BuildSceneRow(IServiceProvider services)
         {
-            var rootProvider = (IRootObjectProvider?)e.GetService(typeof(IRootObjectProvider));
+            var rootProvider = (IRootObjectProvider?)services.GetService(typeof(IRootObjectProvider));
             var window = (MainWindow)rootProvider!.RootObject;
 
             var border = new Border
@@ -63,12 +63,12 @@ public partial class MainWindow : Window
             return border;
         }
 
-        public static object Build_22(IServiceProvider e)
+        public static object BuildEdgePanel(IServiceProvider services)
         {
             return new Canvas();
         }
 
-        public static object Build_23(IServiceProvider e)
+        public static object BuildEdgeArrow(IServiceProvider services)
         {
             var canvas = new Canvas();
             canvas.Children.Add(CreateBoundLine("StartPoint", "EndPoint"));
@@ -77,7 +77,7 @@ public partial class MainWindow : Window
             return canvas;
         }
 
-        public static object Build_24(IServiceProvider e)
+        public static object BuildScenePanel(IServiceProvider services)
         {
             return new Canvas();
         }

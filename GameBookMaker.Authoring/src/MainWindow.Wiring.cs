@@ -111,7 +111,7 @@ public partial class MainWindow
         IDataTemplate Template(Func<IServiceProvider, object> build) => new FuncDataTemplate<object>((_, _) => (Control)build(services));
         ITemplate<Panel?> Panel(Func<IServiceProvider, object> build) => new FuncTemplate<Panel?>(() => (Panel)build(services));
 
-        SceneItems.ItemsPanel = Panel(XamlClosure_1.Build_24);
+        SceneItems.ItemsPanel = Panel(CodeTemplates.BuildScenePanel);
         SceneItems.ContainerPrepared += (_, e) =>
         {
             if (SceneItems.ItemFromContainer(e.Container) is GraphNode node)
@@ -128,7 +128,7 @@ public partial class MainWindow
             if ((e.Source as Control)?.DataContext is GraphNode node && _vm != null) _vm.SelectedScene = node.Scene;
         };
         var edgeLabels = SceneCanvas.Children.OfType<ItemsControl>().First(control => control != SceneItems);
-        edgeLabels.ItemsPanel = Panel(XamlClosure_1.Build_22);
+        edgeLabels.ItemsPanel = Panel(CodeTemplates.BuildEdgePanel);
         edgeLabels.ContainerPrepared += (_, e) =>
         {
             if (edgeLabels.ItemFromContainer(e.Container) is GraphEdge edge)
@@ -139,8 +139,8 @@ public partial class MainWindow
         };
         SceneCanvas.Children.Insert(0, new ItemsControl
         {
-            ItemsPanel = Panel(XamlClosure_1.Build_22),
-            ItemTemplate = Template(XamlClosure_1.Build_23),
+            ItemsPanel = Panel(CodeTemplates.BuildEdgePanel),
+            ItemTemplate = Template(CodeTemplates.BuildEdgeArrow),
             [!ItemsControl.ItemsSourceProperty] = new Binding("Edges")
         });
 
@@ -169,12 +169,12 @@ public partial class MainWindow
             }
         }
 
-        Section("Scenes (double-tap to edit)", "Scenes", Template(XamlClosure_1.Build_21));
+        Section("Scenes (double-tap to edit)", "Scenes", Template(CodeTemplates.BuildSceneRow));
         SceneEditorPanel.Children.Add(new TextBlock { [!TextBlock.TextProperty] = new Binding("SelectedScene.AuthorTitle") { StringFormat = "Editing: {0}" } });
-        Section("Choices", "SelectedScene.Choices", Template(XamlClosure_1.Build_12), "AddChoiceCommand");
+        Section("Choices", "SelectedScene.Choices", Template(CodeTemplates.BuildChoiceEditor), "AddChoiceCommand");
         Section("On enter", "SelectedScene.OnEnter", OnEnterEffectItemTemplate, "AddOnEnterEffectCommand");
         Section("Media", "SelectedScene.MediaAttachments", (IDataTemplate)Resources["PlayMediaTemplate"]!, "AddMediaAttachmentCommand");
-        Section("Parameters", "Parameters", Template(XamlClosure_1.Build_5), "NewParameterCommand");
+        Section("Parameters", "Parameters", Template(CodeTemplates.BuildParameterRow), "NewParameterCommand");
     }
 
     /// <summary>Hands the code templates the window as their root object.</summary>
@@ -187,18 +187,18 @@ public partial class MainWindow
         public object? GetService(Type serviceType) => serviceType == typeof(IRootObjectProvider) ? this : null;
     }
 
-    private partial class XamlClosure_1
+    private partial class CodeTemplates
     {
         /// <summary>A parameter's name in the choice's correction list.</summary>
-        public static object Build_13(IServiceProvider e) => DisplayNameTemplate.Build(null)!;
+        public static object BuildParameterName(IServiceProvider services) => DisplayNameTemplate.Build(null)!;
 
         /// <summary>A scene in the choice's target list: its card number and title.</summary>
-        public static object Build_14(IServiceProvider e) => new TextBlock
+        public static object BuildSceneTarget(IServiceProvider services) => new TextBlock
         {
             [!TextBlock.TextProperty] = new MultiBinding { StringFormat = "{0}. {1}", Bindings = { new Binding("CardId"), new Binding("AuthorTitle") } }
         };
 
         /// <summary>One effect of the choice.</summary>
-        public static object Build_15(IServiceProvider e) => ChoiceEffectTemplate.Build(null)!;
+        public static object BuildChoiceEffect(IServiceProvider services) => ChoiceEffectTemplate.Build(null)!;
     }
 }
