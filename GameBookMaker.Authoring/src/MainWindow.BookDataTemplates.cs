@@ -58,9 +58,9 @@ namespace GameBookMaker.Authoring.Views
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 0, 0, 6)
             };
-            // A ReflectionBinding with no path binds to the DataContext itself, so the item's
+            // A Binding with no path binds to the DataContext itself, so the item's
             // string form becomes the text.
-            textBlock.Bind(TextBlock.TextProperty, new ReflectionBinding());
+            textBlock.Bind(TextBlock.TextProperty, new Binding());
             return textBlock;
         }
 
@@ -81,7 +81,7 @@ namespace GameBookMaker.Authoring.Views
             grid.ColumnDefinitions = columns;
 
             var cardId = new TextBlock { Foreground = MutedBrush };
-            cardId.Bind(TextBlock.TextProperty, new ReflectionBinding("CardId"));
+            cardId.Bind(TextBlock.TextProperty, new Binding("CardId"));
             grid.Children.Add(cardId);
 
             // The stack keeps title, role and id on three lines inside the single star column,
@@ -91,22 +91,22 @@ namespace GameBookMaker.Authoring.Views
             grid.Children.Add(details);
 
             var title = new TextBlock { FontWeight = FontWeight.SemiBold };
-            title.Bind(TextBlock.TextProperty, new ReflectionBinding("AuthorTitle"));
+            title.Bind(TextBlock.TextProperty, new Binding("AuthorTitle"));
             details.Children.Add(title);
 
             var role = new TextBlock { FontSize = 12, Foreground = MutedBrush };
-            role.Bind(TextBlock.TextProperty, new ReflectionBinding("Role"));
+            role.Bind(TextBlock.TextProperty, new Binding("Role"));
             details.Children.Add(role);
 
             var id = new TextBlock { FontSize = 11, Foreground = FaintBrush };
-            id.Bind(TextBlock.TextProperty, new ReflectionBinding("Id"));
+            id.Bind(TextBlock.TextProperty, new Binding("Id"));
             details.Children.Add(id);
 
             var choiceCount = new TextBlock { Foreground = MutedBrush };
             Grid.SetColumn(choiceCount, 2);
             // Binds through the Choices member to its Count, so the column shows how many choices
             // lead on from the card.
-            choiceCount.Bind(TextBlock.TextProperty, new ReflectionBinding("Choices.Count"));
+            choiceCount.Bind(TextBlock.TextProperty, new Binding("Choices.Count"));
             grid.Children.Add(choiceCount);
 
             return grid;
@@ -119,7 +119,7 @@ namespace GameBookMaker.Authoring.Views
         private static Control BuildLabel()
         {
             var textBlock = new TextBlock();
-            textBlock.Bind(TextBlock.TextProperty, new ReflectionBinding("Label"));
+            textBlock.Bind(TextBlock.TextProperty, new Binding("Label"));
             return textBlock;
         }
     }

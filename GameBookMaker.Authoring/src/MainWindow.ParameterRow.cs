@@ -44,9 +44,9 @@ public partial class MainWindow : Window
                 grid.Children.Add(header);
             }
 
-            ReflectionBinding TwoWay(string path) => new ReflectionBinding(path) { Mode = BindingMode.TwoWay };
+            Binding TwoWay(string path) => new Binding(path) { Mode = BindingMode.TwoWay };
 
-            ReflectionBinding FromWindow(string path) => new ReflectionBinding("DataContext." + path)
+            Binding FromWindow(string path) => new Binding("DataContext." + path)
             {
                 RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical }
             };
@@ -97,7 +97,7 @@ public partial class MainWindow : Window
             deleteButton.Content = "X";
             ToolTip.SetTip(deleteButton, "削除");
             deleteButton.Bind(Button.CommandProperty, FromWindow("RemoveParameterCommand"));
-            deleteButton.Bind(Button.CommandParameterProperty, new ReflectionBinding());
+            deleteButton.Bind(Button.CommandParameterProperty, new Binding());
 
             return border;
         }

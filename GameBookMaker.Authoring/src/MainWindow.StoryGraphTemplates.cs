@@ -42,21 +42,21 @@ public partial class MainWindow : Window
             };
             border.Child = grid;
 
-            var cardIdText = CreateBoundText(0, new ReflectionBinding("CardId"));
+            var cardIdText = CreateBoundText(0, new Binding("CardId"));
             cardIdText.FontWeight = FontWeight.Bold;
             grid.Children.Add(cardIdText);
 
-            grid.Children.Add(CreateBoundText(1, new ReflectionBinding("Role")));
+            grid.Children.Add(CreateBoundText(1, new Binding("Role")));
 
-            grid.Children.Add(CreateBoundText(2, new ReflectionBinding("AuthorTitle")));
+            grid.Children.Add(CreateBoundText(2, new Binding("AuthorTitle")));
 
-            var idText = CreateBoundText(3, new ReflectionBinding("Id"));
+            var idText = CreateBoundText(3, new Binding("Id"));
             idText.Foreground = new ImmutableSolidColorBrush(0xFF69717Au);
             grid.Children.Add(idText);
 
-            grid.Children.Add(CreateBoundText(4, new ReflectionBinding("Choices.Count") { StringFormat = "選択肢 {0}" }));
+            grid.Children.Add(CreateBoundText(4, new Binding("Choices.Count") { StringFormat = "選択肢 {0}" }));
 
-            var defaultNextText = CreateBoundText(5, new ReflectionBinding("DefaultNext"));
+            var defaultNextText = CreateBoundText(5, new Binding("DefaultNext"));
             defaultNextText.Foreground = new ImmutableSolidColorBrush(0xFF69717Au);
             grid.Children.Add(defaultNextText);
 
@@ -82,7 +82,7 @@ public partial class MainWindow : Window
             return new Canvas();
         }
 
-        private static TextBlock CreateBoundText(int column, ReflectionBinding binding)
+        private static TextBlock CreateBoundText(int column, Binding binding)
         {
             var textBlock = new TextBlock();
             if (column != 0)
@@ -96,9 +96,9 @@ public partial class MainWindow : Window
         private static Line CreateBoundLine(string startPath, string endPath)
         {
             var line = new Line();
-            line.Bind(Line.StartPointProperty, new ReflectionBinding(startPath));
-            line.Bind(Line.EndPointProperty, new ReflectionBinding(endPath));
-            line.Bind(Shape.StrokeProperty, new ReflectionBinding("Stroke"));
+            line.Bind(Line.StartPointProperty, new Binding(startPath));
+            line.Bind(Line.EndPointProperty, new Binding(endPath));
+            line.Bind(Shape.StrokeProperty, new Binding("Stroke"));
             line.StrokeThickness = 2d;
             return line;
         }

@@ -153,7 +153,7 @@ public partial class MainWindow : Window
     internal static readonly FuncDataTemplate<object> LabelItemTemplate = new FuncDataTemplate<object>((_, _) =>
     {
         var label = new TextBlock();
-        label.Bind(TextBlock.TextProperty, new ReflectionBinding("Label"));
+        label.Bind(TextBlock.TextProperty, new Binding("Label"));
         return label;
     });
 
@@ -168,19 +168,19 @@ public partial class MainWindow : Window
 
         var targetBox = new ComboBox();
         targetBox.Bind(ItemsControl.ItemsSourceProperty, CreateWindowContextBinding("Parameters"));
-        targetBox.Bind(SelectingItemsControl.SelectedValueProperty, new ReflectionBinding("Target") { Mode = BindingMode.TwoWay });
-        targetBox.SelectedValueBinding = new ReflectionBinding("Id");
+        targetBox.Bind(SelectingItemsControl.SelectedValueProperty, new Binding("Target") { Mode = BindingMode.TwoWay });
+        targetBox.SelectedValueBinding = new Binding("Id");
         row.Children.Add(targetBox);
 
         var kindBox = new ComboBox();
         Grid.SetColumn(kindBox, 1);
         kindBox.Bind(ItemsControl.ItemsSourceProperty, CreateWindowContextBinding("EffectKindOptions"));
-        kindBox.Bind(SelectingItemsControl.SelectedItemProperty, new ReflectionBinding("Kind") { Mode = BindingMode.TwoWay });
+        kindBox.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("Kind") { Mode = BindingMode.TwoWay });
         row.Children.Add(kindBox);
 
         var valueBox = new TextBox();
         Grid.SetColumn(valueBox, 2);
-        valueBox.Bind(TextBox.TextProperty, new ReflectionBinding("Value") { Mode = BindingMode.TwoWay });
+        valueBox.Bind(TextBox.TextProperty, new Binding("Value") { Mode = BindingMode.TwoWay });
         valueBox.Watermark = "-2 や 1";
         row.Children.Add(valueBox);
 
@@ -188,14 +188,14 @@ public partial class MainWindow : Window
         Grid.SetColumn(removeButton, 3);
         removeButton.Content = "削除";
         removeButton.Bind(Button.CommandProperty, CreateWindowContextBinding("RemoveOnEnterEffectCommand"));
-        removeButton.Bind(Button.CommandParameterProperty, new ReflectionBinding());
+        removeButton.Bind(Button.CommandParameterProperty, new Binding());
         row.Children.Add(removeButton);
 
         return row;
     });
 
-    private static ReflectionBinding CreateWindowContextBinding(string member) =>
-        new ReflectionBinding($"DataContext.{member}")
+    private static Binding CreateWindowContextBinding(string member) =>
+        new Binding($"DataContext.{member}")
         {
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor) { AncestorType = typeof(Window), Tree = TreeType.Logical },
         };
