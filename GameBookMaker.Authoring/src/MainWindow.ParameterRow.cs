@@ -16,7 +16,7 @@ public partial class MainWindow : Window
         {
             var border = new Border
             {
-                BorderBrush = new ImmutableSolidColorBrush(4292794314u),
+                BorderBrush = new ImmutableSolidColorBrush(0xFFDED7CA),
                 BorderThickness = new Thickness(1d),
                 CornerRadius = new CornerRadius(4d),
                 Padding = new Thickness(8d),
@@ -38,7 +38,7 @@ public partial class MainWindow : Window
                 var header = new TextBlock
                 {
                     Text = headers[column],
-                    Foreground = new ImmutableSolidColorBrush(4285100410u)
+                    Foreground = MutedBrush
                 };
                 Grid.SetColumn(header, column);
                 grid.Children.Add(header);

@@ -51,13 +51,13 @@ public partial class MainWindow : Window
             grid.Children.Add(CreateBoundText(2, new Binding("AuthorTitle")));
 
             var idText = CreateBoundText(3, new Binding("Id"));
-            idText.Foreground = new ImmutableSolidColorBrush(0xFF69717Au);
+            idText.Foreground = MutedBrush;
             grid.Children.Add(idText);
 
             grid.Children.Add(CreateBoundText(4, new Binding("Choices.Count") { StringFormat = "選択肢 {0}" }));
 
             var defaultNextText = CreateBoundText(5, new Binding("DefaultNext"));
-            defaultNextText.Foreground = new ImmutableSolidColorBrush(0xFF69717Au);
+            defaultNextText.Foreground = MutedBrush;
             grid.Children.Add(defaultNextText);
 
             return border;
