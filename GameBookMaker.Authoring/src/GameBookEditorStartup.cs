@@ -53,10 +53,8 @@ public static class GameBookEditorStartup
             Height = options.Height,
             Content = new ScrollViewer { Content = new TextBlock { Text = options.Text, Margin = new Thickness(16), FontFamily = "monospace" } }
         };
-        if (anchor.PointToScreen(default) is var topLeft)
-        {
-            window.Position = new PixelPoint(topLeft.X + 40, topLeft.Y + 40);
-        }
+        var topLeft = anchor.PointToScreen(default);
+        window.Position = new PixelPoint(topLeft.X + 40, topLeft.Y + 40);
 
         window.Closed += (_, _) => _helpWindow = null;
         _helpWindow = window;

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
                 Margin = new Thickness(0d, 0d, 0d, 6d)
             };
             border.AddHandler(InputElement.DoubleTappedEvent,
-                new EventHandler<TappedEventArgs>(window.SceneItem_DoubleTapped),
+                window.SceneItem_DoubleTapped,
                 RoutingStrategies.Direct | RoutingStrategies.Bubble,
                 false);
 

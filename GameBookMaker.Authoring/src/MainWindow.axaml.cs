@@ -111,7 +111,7 @@ public partial class MainWindow : Window
     {
         if (_vm?.ActiveDocument == null) return [];
         return _vm.ActiveDocument.Medias
-            .Select(m => (object)new MediaViewItem(m, _vm.ActiveDocument));
+            .Select(m => new MediaViewItem(m, _vm.ActiveDocument));
     }
 
     private void MediaFileButton_Click(object? sender, RoutedEventArgs e)
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
             _vm.SelectedPageContentPart = button.ContentPart;
             _vm.ShowPropertyPanel = true;
         }
-        else if (sender is Button menuButton && _vm != null)
+        else if (sender is Button && _vm != null)
         {
             _vm.SelectedPageContentPart = PageContentPart.Command;
             _vm.ShowPropertyPanel = true;

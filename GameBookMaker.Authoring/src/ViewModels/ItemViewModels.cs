@@ -120,7 +120,7 @@ public sealed class PageContentViewItem(PageContent model, int index, int pageNu
     public IEnumerable<MediaResource> MediaQueueItems => document.Medias.Where(media => media.Id == Model.MediaId);
 }
 
-/// <summary>A palette entry: one a scene.</summary>
+/// <summary>A palette entry: one scene.</summary>
 public sealed record PaletteRef(Scene Scene, string Status)
 {
     public int CardId => Scene.CardId;

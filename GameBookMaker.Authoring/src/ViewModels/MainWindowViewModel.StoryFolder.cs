@@ -166,10 +166,9 @@ public sealed partial class MainWindowViewModel
     {
         var project = ActiveDocument?.Project;
         var scenes = project?.Scenes.OrderBy(scene => scene.CardId).ToList() ?? [];
-        var issues = Diagnostics;
         var used = project?.Pages.SelectMany(page => page.Contents).Select(content => content.MediaId).ToHashSet() ?? [];
         StoryInfoText = $"{StoryFolder ?? "(未選択)"} / {(string.IsNullOrWhiteSpace(StorySubfolder) ? "sub0" : StorySubfolder)} | {ActiveDocument?.Title} | {scenes.Count} シーン";
-        ValidationSummary = $"エラー {issues.Count(issue => issue.Severity == ValidationSeverity.Error)} / 警告 {issues.Count(issue => issue.Severity == ValidationSeverity.Warning)}";
+        ValidationSummary = $"エラー {Diagnostics.Count(issue => issue.Severity == ValidationSeverity.Error)} / 警告 {Diagnostics.Count(issue => issue.Severity == ValidationSeverity.Warning)}";
         InteriorCount = (project?.Medias.Count ?? 0) + (project?.Sounds.Count ?? 0);
         DetachedCount = (project?.Medias.Count(media => !used.Contains(media.Id)) ?? 0) + (project?.Sounds.Count(sound => !used.Contains(sound.Id)) ?? 0);
         string CardOf(string id) => scenes.FirstOrDefault(scene => scene.Id == id)?.CardId.ToString() ?? id;
